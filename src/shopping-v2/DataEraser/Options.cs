@@ -2,6 +2,7 @@ using CommandLine;
 
 namespace Dorrevio.Service.DataEraser
 {
+    public enum RunMode { interactive, dryrun, forced }
 
     class Options
     {

@@ -102,7 +102,8 @@ namespace Dorrevio.Service.DataEraser
         {
             try
             {
-                var service_name="expire";
+                var service_name="dataeraser";
+                DorrevioLog.InitConsole(LogLevel.Warn);
                 ParseArguments(_args);
 
                 DorrevioLog.InitLog(DorrevioUtil.GetLogConfig(service_name, multi_account: false));
