@@ -14,12 +14,12 @@ namespace DataEraser.Tests
     // made from the shipped schema.sql and stubs/example.sql.
     public class Jobs : IDisposable
     {
-        internal static readonly String root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../.."));
+        static readonly String root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../.."));
         readonly String conf = Path.GetTempFileName();
-        internal readonly String c;  // the option that points DataEraser at this test's settings
+        readonly String c;  // the option that points DataEraser at this test's settings
         readonly String db = Path.GetTempFileName();
         readonly Process rackspace;
-        internal readonly SqliteConnection sql;
+        readonly SqliteConnection sql;
 
         public Jobs()
         {
@@ -60,9 +60,9 @@ namespace DataEraser.Tests
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true });
         }
 
-        internal Process DataEraser(String args) => Start("DataEraser.dll", args);
+        Process DataEraser(String args) => Start("DataEraser.dll", args);
 
-        internal (int code, String stdout, String stderr) Run(String args, String input = "")
+        (int code, String stdout, String stderr) Run(String args, String input = "")
         {
             var p = DataEraser(args);
             p.StandardInput.Write(input);
@@ -73,9 +73,9 @@ namespace DataEraser.Tests
             return (p.ExitCode, stdout, stderr.Result);
         }
 
-        internal String Ids(String where) => String.Join(",", sql.Query<int>($"SELECT ID FROM MachineAgents WHERE {where} ORDER BY ID"));
+        String Ids(String where) => String.Join(",", sql.Query<int>($"SELECT ID FROM MachineAgents WHERE {where} ORDER BY ID"));
 
-        internal String Audited() => String.Join(",", sql.Query<int>("SELECT AgentId FROM ContainerAudit ORDER BY AgentId"));
+        String Audited() => String.Join(",", sql.Query<int>("SELECT AgentId FROM ContainerAudit ORDER BY AgentId"));
 
         // whether the user's container is in Cloud Files, asked as the program asks
         Boolean Exists(String user, int account, String region, String container)
