@@ -98,13 +98,10 @@ namespace Dorrevio.Service.DataEraser
             this.delay = delay;
             this.mode = mode;
 
-            AppUserAuthViewModel creds = new AppUserAuthViewModel();
-            var settingsusername = WEBSITE_SETTING.WEBSITE_Service_User_Admin.ToString();
-            var settingspassword = WEBSITE_SETTING.WEBSITE_Service_Password_Admin.ToString();
-
-            creds.Username = AppSetting.Settings[settingsusername];
-            creds.Password = AppSetting.Settings[settingspassword];
-            svc_creds = creds;
+            svc_creds = new AppUserAuthViewModel {
+                Username = AppSetting.Settings[WEBSITE_SETTING.WEBSITE_Service_User_Admin.ToString()],
+                Password = AppSetting.Settings[WEBSITE_SETTING.WEBSITE_Service_Password_Admin.ToString()]
+            };
 
             this.max_size = (max_size!=null) ? max_size.ParseBytes() : Int64.MaxValue;
         }
