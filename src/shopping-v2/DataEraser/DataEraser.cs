@@ -390,11 +390,9 @@ namespace Dorrevio.Service.DataEraser
 
         public static String TodoDesc(this DeletedAgent agent)
         {
-            var id=agent.ID.ToString();
-            var username = agent.UserName;
             var container_tag = agent.ContainerName.Split("_").Last();
 
-            return $"{username}::{id}::{container_tag}";
+            return $"{agent.UserName}::{agent.ID}::{container_tag}";
         }
 
         public static bool IsAuthErr (this Exception ex)
